@@ -17,8 +17,8 @@ namespace TelveVik {
     [Guid("5c643b56-6135-42e3-afae-a7506f2562fd")]
     [ComVisible(true)]
     public class TelveVik : ITelveVik {
-        private static int port = 22;
-        private static string sftpHost = "203.0.113.10";
+        private static int port = int.Parse(Environment.GetEnvironmentVariable("TELVEVIK_SFTP_PORT") ?? "22");
+        private static string sftpHost = Environment.GetEnvironmentVariable("TELVEVIK_SFTP_HOST") ?? "203.0.113.10";
         private static string chilkatKey = "CHILKAT-UNLOCK-CODE-PLACEHOLDER";
         private static string keyLocation = String.Empty;
         public static string privateKeyName = "encrypted_openssh_DSA.pem";
@@ -30,7 +30,7 @@ namespace TelveVik {
 
         public string GetPublicIP() {
             using (WebClient client = new WebClient()) {
-                string publicIP = client.DownloadString("http://icanhazip.com").Trim();
+                string publicIP = client.DownloadString(Environment.GetEnvironmentVariable("TELVEVIK_PUBLIC_IP_URL") ?? "http://icanhazip.com").Trim();
                 return publicIP;
             }
         }
