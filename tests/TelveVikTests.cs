@@ -37,30 +37,32 @@ namespace TelveVik.Tests
             this.fixture = fixture;
         }
 
-        // Each SFTP job in its COM and its .NET form, as the host calls them.
-        private static readonly Dictionary<string, Tuple<Func<TelveVik, DOMDocument30, DOMDocument30>, Func<TelveVik, XmlDocument, XmlDocument>>> SftpJobs =
-            new Dictionary<string, Tuple<Func<TelveVik, DOMDocument30, DOMDocument30>, Func<TelveVik, XmlDocument, XmlDocument>>> {
-                { "UploadFileToSFTP", Job((t, k) => t.UploadFileToSFTP(k, User, Password, "order.xml"), (t, k) => t.UploadFileToSFTP_NET(k, User, Password, "order.xml")) },
-                { "UploadMultipleFilesToSFTP", Job((t, k) => t.UploadMultipleFilesToSFTP(k, User, Password, "."), (t, k) => t.UploadMultipleFilesToSFTP_NET(k, User, Password, ".")) },
-                { "UploadFileToSFTPXML", Job((t, k) => t.UploadFileToSFTPXML(k, User, Password, Document("<order/>")), (t, k) => t.UploadFileToSFTPXML_NET(k, User, Password, Load(new XmlDocument(), "<order/>"))) },
-                { "GetFileListFromSFTP", Job((t, k) => t.GetFileListFromSFTP(k, User, Password), (t, k) => t.GetFileListFromSFTP_NET(k, User, Password)) },
-                { "GetAllFilesFromSFTP", Job((t, k) => t.GetAllFilesFromSFTP(k, User, Password, "./"), (t, k) => t.GetAllFilesFromSFTP_NET(k, User, Password, "./")) },
-                { "GetFilesFromSFTPWithFilter", Job((t, k) => t.GetFilesFromSFTPWithFilter(k, User, Password, "./", "inv"), (t, k) => t.GetFilesFromSFTPWithFilter_NET(k, User, Password, "./", "inv")) },
-                { "GetSpecificFileFromSFTP", Job((t, k) => t.GetSpecificFileFromSFTP(k, User, Password, "inv.xml", "./"), (t, k) => t.GetSpecificFileFromSFTP_NET(k, User, Password, "inv.xml", "./")) },
-                { "GetSpecificFileFromSFTPXML", Job((t, k) => t.GetSpecificFileFromSFTPXML(k, User, Password, "inv.xml"), (t, k) => t.GetSpecificFileFromSFTPXML_NET(k, User, Password, "inv.xml")) },
-                { "GetFilesWithFilterFromSFTPXML", Job((t, k) => t.GetFilesWithFilterFromSFTPXML(k, User, Password, "inv|ord"), (t, k) => t.GetFilesWithFilterFromSFTPXML_NET(k, User, Password, "inv|ord")) },
+        // An SFTP job in its COM and its .NET form, as the host calls them.
+        private class SftpJob
+        {
+            public Func<TelveVik, DOMDocument30, DOMDocument30> Com;
+            public Func<TelveVik, XmlDocument, XmlDocument> Net;
+        }
+
+        private static readonly Dictionary<string, SftpJob> SftpJobs =
+            new Dictionary<string, SftpJob> {
+                { "UploadFileToSFTP", new SftpJob { Com = (t, k) => t.UploadFileToSFTP(k, User, Password, "order.xml"), Net = (t, k) => t.UploadFileToSFTP_NET(k, User, Password, "order.xml") } },
+                { "UploadMultipleFilesToSFTP", new SftpJob { Com = (t, k) => t.UploadMultipleFilesToSFTP(k, User, Password, "."), Net = (t, k) => t.UploadMultipleFilesToSFTP_NET(k, User, Password, ".") } },
+                { "UploadFileToSFTPXML", new SftpJob { Com = (t, k) => t.UploadFileToSFTPXML(k, User, Password, Document("<order/>")), Net = (t, k) => t.UploadFileToSFTPXML_NET(k, User, Password, Load("<order/>")) } },
+                { "GetFileListFromSFTP", new SftpJob { Com = (t, k) => t.GetFileListFromSFTP(k, User, Password), Net = (t, k) => t.GetFileListFromSFTP_NET(k, User, Password) } },
+                { "GetAllFilesFromSFTP", new SftpJob { Com = (t, k) => t.GetAllFilesFromSFTP(k, User, Password, "./"), Net = (t, k) => t.GetAllFilesFromSFTP_NET(k, User, Password, "./") } },
+                { "GetFilesFromSFTPWithFilter", new SftpJob { Com = (t, k) => t.GetFilesFromSFTPWithFilter(k, User, Password, "./", "inv"), Net = (t, k) => t.GetFilesFromSFTPWithFilter_NET(k, User, Password, "./", "inv") } },
+                { "GetSpecificFileFromSFTP", new SftpJob { Com = (t, k) => t.GetSpecificFileFromSFTP(k, User, Password, "inv.xml", "./"), Net = (t, k) => t.GetSpecificFileFromSFTP_NET(k, User, Password, "inv.xml", "./") } },
+                { "GetSpecificFileFromSFTPXML", new SftpJob { Com = (t, k) => t.GetSpecificFileFromSFTPXML(k, User, Password, "inv.xml"), Net = (t, k) => t.GetSpecificFileFromSFTPXML_NET(k, User, Password, "inv.xml") } },
+                { "GetFilesWithFilterFromSFTPXML", new SftpJob { Com = (t, k) => t.GetFilesWithFilterFromSFTPXML(k, User, Password, "inv|ord"), Net = (t, k) => t.GetFilesWithFilterFromSFTPXML_NET(k, User, Password, "inv|ord") } },
             };
 
         public static IEnumerable<object[]> SftpJobNames {
             get { return SftpJobs.Keys.Select(name => new object[] { name }); }
         }
 
-        private static Tuple<Func<TelveVik, DOMDocument30, DOMDocument30>, Func<TelveVik, XmlDocument, XmlDocument>> Job(
-            Func<TelveVik, DOMDocument30, DOMDocument30> com, Func<TelveVik, XmlDocument, XmlDocument> net) {
-            return Tuple.Create(com, net);
-        }
-
-        private static T Load<T>(T doc, string xml) where T : XmlDocument {
+        private static XmlDocument Load(string xml) {
+            XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
             return doc;
         }
@@ -72,7 +74,7 @@ namespace TelveVik.Tests
         }
 
         private static string Answer(DOMDocument30 doc) {
-            return Load(new XmlDocument(), doc.xml).DocumentElement.OuterXml;
+            return Load(doc.xml).DocumentElement.OuterXml;
         }
 
         private static string Answer(XmlDocument doc) {
@@ -105,7 +107,7 @@ namespace TelveVik.Tests
         public void CreateDSAKey_AnswersEncryptedPrivateKeyAndRfc4716PublicKey() {
             XmlDocument net = telveVik.CreateDSAKey_NET(Password);
 
-            foreach (XmlDocument answer in new[] { Load(new XmlDocument(), fixture.Key.xml), net }) {
+            foreach (XmlDocument answer in new[] { Load(fixture.Key.xml), net }) {
                 Assert.Equal("success", answer.DocumentElement.Name);
                 XmlNode key = answer.SelectSingleNode("/success/key");
                 string privateKey = key.SelectSingleNode("privatekey").InnerText;
@@ -151,8 +153,8 @@ namespace TelveVik.Tests
         [Theory]
         [MemberData(nameof(SftpJobNames))]
         public void SftpJob_StopsAtTheLicenceCheck(string job) {
-            Assert.Equal("<error>4</error>", Answer(SftpJobs[job].Item1(telveVik, fixture.Key)));
-            Assert.Equal("<error>4</error>", Answer(SftpJobs[job].Item2(telveVik, fixture.KeyNet)));
+            Assert.Equal("<error>4</error>", Answer(SftpJobs[job].Com(telveVik, fixture.Key)));
+            Assert.Equal("<error>4</error>", Answer(SftpJobs[job].Net(telveVik, fixture.KeyNet)));
         }
 
         [Fact]
@@ -167,14 +169,14 @@ namespace TelveVik.Tests
             Assert.Equal("<error>22</error>", Answer(telveVik.SendMail_NET(null, "a@b.c", "d@e.f", "s", "b", "127.0.0.1", 25, false)));
             string privateOnly = "<key><privatekey>" + fixture.KeyNet.SelectSingleNode("//privatekey").InnerText + "</privatekey></key>";
             Assert.Equal("<error>23</error>", Answer(telveVik.SendMail(Document(privateOnly), "a@b.c", "d@e.f", "s", "b", "127.0.0.1", 25, false)));
-            Assert.Equal("<error>23</error>", Answer(telveVik.SendMail_NET(Load(new XmlDocument(), privateOnly), "a@b.c", "d@e.f", "s", "b", "127.0.0.1", 25, false)));
+            Assert.Equal("<error>23</error>", Answer(telveVik.SendMail_NET(Load(privateOnly), "a@b.c", "d@e.f", "s", "b", "127.0.0.1", 25, false)));
 
             string publicOnly = "<key><publickey>" + fixture.KeyNet.SelectSingleNode("//publickey").InnerText + "</publickey></key>";
             foreach (var job in SftpJobs) {
-                Assert.True("<error>22</error>" == Answer(job.Value.Item1(telveVik, null)), job.Key);
-                Assert.True("<error>22</error>" == Answer(job.Value.Item2(telveVik, null)), job.Key + "_NET");
-                Assert.True("<error>24</error>" == Answer(job.Value.Item1(telveVik, Document(publicOnly))), job.Key);
-                Assert.True("<error>24</error>" == Answer(job.Value.Item2(telveVik, Load(new XmlDocument(), publicOnly))), job.Key + "_NET");
+                Assert.True("<error>22</error>" == Answer(job.Value.Com(telveVik, null)), job.Key);
+                Assert.True("<error>22</error>" == Answer(job.Value.Net(telveVik, null)), job.Key + "_NET");
+                Assert.True("<error>24</error>" == Answer(job.Value.Com(telveVik, Document(publicOnly))), job.Key);
+                Assert.True("<error>24</error>" == Answer(job.Value.Net(telveVik, Load(publicOnly))), job.Key + "_NET");
             }
         }
 
@@ -187,7 +189,7 @@ namespace TelveVik.Tests
         [Fact]
         public void SendMail_WhereNothingListens_AnswersTheFailure() {
             int port = FreePort();
-            XmlDocument com = Load(new XmlDocument(), telveVik.SendMail(fixture.Key, "a@b.c", "d@e.f", "s", "b", "127.0.0.1", port, false, false, "u", "p").xml);
+            XmlDocument com = Load(telveVik.SendMail(fixture.Key, "a@b.c", "d@e.f", "s", "b", "127.0.0.1", port, false, false, "u", "p").xml);
             XmlDocument net = telveVik.SendMail_NET(fixture.KeyNet, "a@b.c", "d@e.f", "s", "b", "127.0.0.1", port, false, false, "u", "p");
 
             foreach (XmlDocument answer in new[] { com, net }) {

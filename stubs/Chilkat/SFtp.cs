@@ -140,7 +140,7 @@ namespace Chilkat
 
         public int GetFileSize32(string pathOrHandle, bool followLinks, bool isHandle) {
             try {
-                return isHandle ? (int)((Stream)handles[pathOrHandle]).Length : (int)client.Get(pathOrHandle).Length;
+                return (int)((Stream)handles[pathOrHandle]).Length;
             }
             catch (Exception) {
                 return -1;
