@@ -1029,7 +1029,7 @@ namespace TelveVik {
                             continue;
                         }
 
-                        string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                        string ext = Path.GetExtension(fileObj.Filename);
 
                         dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                         if (dirHandle == null) {
@@ -1135,7 +1135,7 @@ namespace TelveVik {
                             continue;
                         }
 
-                        string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                        string ext = Path.GetExtension(fileObj.Filename);
 
                         dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                         if (dirHandle == null) {
@@ -1248,7 +1248,7 @@ namespace TelveVik {
                         fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
-                            string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                            string ext = Path.GetExtension(fileObj.Filename);
 
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
@@ -1355,7 +1355,7 @@ namespace TelveVik {
                         fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
-                            string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                            string ext = Path.GetExtension(fileObj.Filename);
 
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
@@ -1467,7 +1467,7 @@ namespace TelveVik {
                         fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
-                            string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                            string ext = Path.GetExtension(fileObj.Filename);
 
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
@@ -1481,7 +1481,7 @@ namespace TelveVik {
                                 byte[] binData;
                                 binData = sftp.ReadFileBytes(dirHandle, filesize);
                                 if (binData.Length > 0) {
-                                    stream.Write(binData, Convert.ToInt32(stream.Position), binData.Length);
+                                    stream.Write(binData, 0, binData.Length);
                                 }
                             }
                             stream.Flush();
@@ -1496,10 +1496,10 @@ namespace TelveVik {
                                 doc.Load(stream);
                                 stream.Close();
                                 stream.Dispose();
-                                fileNameDictionary.Add(fileObj.Filename, doc.InnerXml);
+                                fileNameDictionary.Add(fileObj.Filename, doc.DocumentElement.OuterXml);
                             }
                             catch (Exception ex) {
-                                fileNameDictionary.Add(fileObj.Filename, CreateErrorMessage_NET(ex.Message).InnerXml);
+                                fileNameDictionary.Add(fileObj.Filename, CreateErrorMessage_NET(ex.Message).DocumentElement.OuterXml);
                             }
                         }
                         
@@ -1593,7 +1593,7 @@ namespace TelveVik {
                         fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
-                            string ext = fileObj.Filename.Substring(fileObj.Filename.LastIndexOf('.'));
+                            string ext = Path.GetExtension(fileObj.Filename);
 
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
@@ -1607,7 +1607,7 @@ namespace TelveVik {
                                 byte[] binData;
                                 binData = sftp.ReadFileBytes(dirHandle, filesize);
                                 if (binData.Length > 0) {
-                                    stream.Write(binData, Convert.ToInt32(stream.Position), binData.Length);
+                                    stream.Write(binData, 0, binData.Length);
                                 }
                             }
                             stream.Flush();
@@ -1719,7 +1719,7 @@ namespace TelveVik {
                         byte[] binData;
                         binData = sftp.ReadFileBytes(dirHandle, filesize);
                         if (binData.Length > 0) {
-                            stream.Write(binData, Convert.ToInt32(stream.Position), binData.Length);
+                            stream.Write(binData, 0, binData.Length);
                         }
                     }
                     stream.Flush();
@@ -1820,7 +1820,7 @@ namespace TelveVik {
                         byte[] binData;
                         binData = sftp.ReadFileBytes(dirHandle, filesize);
                         if (binData.Length > 0) {
-                            stream.Write(binData, Convert.ToInt32(stream.Position), binData.Length);
+                            stream.Write(binData, 0, binData.Length);
                         }
                     }
                     stream.Flush();
@@ -1834,7 +1834,10 @@ namespace TelveVik {
                     StreamReader reader = new StreamReader(stream);
                     string xmlDat = reader.ReadToEnd();
                     DOMDocument30 doc = new DOMDocument30();
-                    doc.loadXML(xmlDat);
+                    if (doc.loadXML(xmlDat) != true) {
+                        sftp.Disconnect();
+                        return CreateErrorMessage(doc.parseError.reason);
+                    }
                     reader.Close();
                     reader.Dispose();
                     stream.Close();
@@ -1918,7 +1921,7 @@ namespace TelveVik {
                         return CreateErrorMessage_NET("15");
                     }
 
-                    string ext = fileName.Substring(fileName.LastIndexOf('.'));
+                    string ext = Path.GetExtension(fileName);
 
                     dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileName, "readOnly", "openExisting");
                     if (dirHandle == null) {
@@ -2009,7 +2012,7 @@ namespace TelveVik {
                         return CreateErrorMessage("15");
                     }
 
-                    string ext = fileName.Substring(fileName.LastIndexOf('.'));
+                    string ext = Path.GetExtension(fileName);
 
                     dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileName, "readOnly", "openExisting");
                     if (dirHandle == null) {

@@ -30,6 +30,16 @@ namespace MSXML2
         IXMLDOMNode this[int index] { get; }
     }
 
+    public interface IXMLDOMParseError
+    {
+        string reason { get; }
+    }
+
+    internal class DOMParseError : IXMLDOMParseError
+    {
+        public string reason { get; internal set; } = string.Empty;
+    }
+
     internal class DOMNode : IXMLDOMNode
     {
         internal XmlNode Node;
@@ -149,12 +159,20 @@ namespace MSXML2
             return new DOMNodeList(Document.GetElementsByTagName(tagName));
         }
 
+        private readonly DOMParseError lastParseError = new DOMParseError();
+
+        public IXMLDOMParseError parseError {
+            get { return lastParseError; }
+        }
+
         public bool loadXML(string bstrXML) {
             try {
                 Document.LoadXml(bstrXML);
+                lastParseError.reason = string.Empty;
                 return true;
             }
-            catch (XmlException) {
+            catch (XmlException ex) {
+                lastParseError.reason = ex.Message;
                 Document.RemoveAll();
                 return false;
             }
