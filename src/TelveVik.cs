@@ -41,9 +41,9 @@ namespace TelveVik {
                 return CreateErrorMessage_NET("22");
             }
 
-            string privateKey = GetPublicKeyFromXml(xmlKey);
+            string publicKey = GetPublicKeyFromXml(xmlKey);
 
-            if (string.IsNullOrEmpty(privateKey)) {
+            if (string.IsNullOrEmpty(publicKey)) {
                 return CreateErrorMessage_NET("23");
             }
             
@@ -62,7 +62,7 @@ namespace TelveVik {
                     MailMessage message = new MailMessage(sender, recipient, subject, body);
                     message.IsBodyHtml = true;
 
-                    message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(privateKey)), publicKeyName));
+                    message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(publicKey)), publicKeyName));
 
                     mySmtpClient.Send(message);
 
@@ -80,9 +80,9 @@ namespace TelveVik {
                     return CreateErrorMessage("22");
                 }
 
-                string privateKey = GetPublicKeyFromXml(xmlKey);
+                string publicKey = GetPublicKeyFromXml(xmlKey);
 
-                if (string.IsNullOrEmpty(privateKey)) {
+                if (string.IsNullOrEmpty(publicKey)) {
                     return CreateErrorMessage("23");
                 }
 
@@ -100,7 +100,7 @@ namespace TelveVik {
                     MailMessage message = new MailMessage(sender, recipient, subject, body);
                     message.IsBodyHtml = true;
 
-                    message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(privateKey)), publicKeyName));
+                    message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(publicKey)), publicKeyName));
 
                     mySmtpClient.Send(message);
 
