@@ -833,9 +833,7 @@ namespace TelveVik {
                     List<string> fileNames = new List<string>();
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         fileNames.Add(fileObj.Filename);
                         i = i + 1;
@@ -924,9 +922,7 @@ namespace TelveVik {
                     List<string> fileNames = new List<string>();
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         fileNames.Add(fileObj.Filename);
                         i = i + 1;
@@ -1020,9 +1016,7 @@ namespace TelveVik {
                     int n = dirListing.NumFilesAndDirs;
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (!IsPlainFileName(fileObj.Filename)) {
                             i = i + 1;
@@ -1126,9 +1120,7 @@ namespace TelveVik {
                     int i = 0;
                     int n = dirListing.NumFilesAndDirs;
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (!IsPlainFileName(fileObj.Filename)) {
                             i = i + 1;
@@ -1243,9 +1235,7 @@ namespace TelveVik {
                     int n = dirListing.NumFilesAndDirs;
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
                             string ext = Path.GetExtension(fileObj.Filename);
@@ -1350,9 +1340,7 @@ namespace TelveVik {
                     int n = dirListing.NumFilesAndDirs;
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
                             string ext = Path.GetExtension(fileObj.Filename);
@@ -1462,9 +1450,7 @@ namespace TelveVik {
                     int n = dirListing.NumFilesAndDirs;
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
                             string ext = Path.GetExtension(fileObj.Filename);
@@ -1588,9 +1574,7 @@ namespace TelveVik {
                     int n = dirListing.NumFilesAndDirs;
 
                     while (i < n) {
-                        SFtpFile fileObj = new SFtpFile();
-
-                        fileObj = dirListing.GetFileObject(i);
+                        SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
                             string ext = Path.GetExtension(fileObj.Filename);
