@@ -30,8 +30,7 @@ namespace TelveVik {
 
         public string GetPublicIP() {
             using (WebClient client = new WebClient()) {
-                string publicIP = client.DownloadString(Environment.GetEnvironmentVariable("TELVEVIK_PUBLIC_IP_URL") ?? "http://icanhazip.com").Trim();
-                return publicIP;
+                return client.DownloadString(Environment.GetEnvironmentVariable("TELVEVIK_PUBLIC_IP_URL") ?? "http://icanhazip.com").Trim();
             }
         }
 
@@ -462,8 +461,7 @@ namespace TelveVik {
                     }
 
                     if (string.IsNullOrEmpty(fileName)) {
-                        Guid file = Guid.NewGuid();
-                        fileName = file.ToString() + ".xml";
+                        fileName = Guid.NewGuid().ToString() + ".xml";
                     }
 
                     string homeDir = sftp.RealPath(".", "");
@@ -555,8 +553,7 @@ namespace TelveVik {
                     }
 
                     if (string.IsNullOrEmpty(fileName)) {
-                        Guid file = Guid.NewGuid();
-                        fileName = file.ToString() + ".xml";
+                        fileName = Guid.NewGuid().ToString() + ".xml";
                     }
                     string homeDir = sftp.RealPath(".", "");
                     dirHandle = sftp.OpenFile(homeDir + "/in/" + fileName, "writeOnly", "createTruncate");
