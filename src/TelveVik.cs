@@ -1020,8 +1020,6 @@ namespace TelveVik {
                             continue;
                         }
 
-                        string ext = Path.GetExtension(fileObj.Filename);
-
                         dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                         if (dirHandle == null) {
                             return CreateErrorMessage_NET("11");
@@ -1123,8 +1121,6 @@ namespace TelveVik {
                             i = i + 1;
                             continue;
                         }
-
-                        string ext = Path.GetExtension(fileObj.Filename);
 
                         dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                         if (dirHandle == null) {
@@ -1235,8 +1231,6 @@ namespace TelveVik {
                         SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
-                            string ext = Path.GetExtension(fileObj.Filename);
-
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
                                 return CreateErrorMessage_NET("11");
@@ -1340,8 +1334,6 @@ namespace TelveVik {
                         SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (fileObj.Filename.Contains(filter) && IsPlainFileName(fileObj.Filename)) {
-                            string ext = Path.GetExtension(fileObj.Filename);
-
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
                                 return CreateErrorMessage("11");
@@ -1450,8 +1442,6 @@ namespace TelveVik {
                         SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
-                            string ext = Path.GetExtension(fileObj.Filename);
-
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
                                 return CreateErrorMessage_NET("11");
@@ -1574,8 +1564,6 @@ namespace TelveVik {
                         SFtpFile fileObj = dirListing.GetFileObject(i);
 
                         if (filters.Any(x => fileObj.Filename.Contains(x))) {
-                            string ext = Path.GetExtension(fileObj.Filename);
-
                             dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileObj.Filename, "readOnly", "openExisting");
                             if (dirHandle == null) {
                                 return CreateErrorMessage("11");
@@ -1902,8 +1890,6 @@ namespace TelveVik {
                         return CreateErrorMessage_NET("15");
                     }
 
-                    string ext = Path.GetExtension(fileName);
-
                     dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileName, "readOnly", "openExisting");
                     if (dirHandle == null) {
                         return CreateErrorMessage_NET("11");
@@ -1992,8 +1978,6 @@ namespace TelveVik {
                     if (dirListing == null) {
                         return CreateErrorMessage("15");
                     }
-
-                    string ext = Path.GetExtension(fileName);
 
                     dirHandle = sftp.OpenFile(dirListing.OriginalPath + "/" + fileName, "readOnly", "openExisting");
                     if (dirHandle == null) {
